@@ -76,7 +76,18 @@ public sealed class JsonObj : System.Collections.Generic.IEnumerable<System.Coll
     public void Add(string key, object? value) { _items.Add(new(key, value)); _map[key] = value; }
 
     /// <summary>Hodnota klíče; null = klíč chybí nebo hodnota je null.</summary>
-    public object? this[string key] => this._map.TryGetValue(key, out var v) ? v : null;
+    public object? this[string key]
+    {
+        get => this._map.TryGetValue(key, out var v) ? v : null;
+        // Nastaví hodnotu na místě prvního výskytu klíče, jinak ji přidá na konec.
+        set
+        {
+            int i = this._items.FindIndex(p => string.Equals(p.Key, key, System.StringComparison.OrdinalIgnoreCase));
+            if (i < 0) { this.Add(key, value); return; }
+            this._items[i] = new(key, value);
+            this._map[key] = value;
+        }
+    }
 
     /// <summary>Hodnota string, nebo null když klíč chybí / není string.</summary>
     public string? Str(string key) => this[key] as string;
