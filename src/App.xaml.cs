@@ -2,11 +2,13 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
 using WelbeZo.Core;
 
 namespace WelbeZo;
 
-public partial class App
+public partial class App : System.Windows.Application
 {
     private const string MutexName = "TrafficBar.SingleInstance";
     private const string ShowEventName = "TrafficBar.Show";
@@ -71,7 +73,7 @@ public partial class App
         if (argsLower.Contains("--install-silent"))
         {
             Strings.Set("auto");
-            var mode = argsLower.Contains("--user") ? InstallMode.User : InstallMode.AllUsers;
+            var mode = argsLower.Contains("--user") ? InstallMode.CurrentUser : InstallMode.AllUsers;
             // Exit code 1 means Perform returned something non-null; 0 means it returned null.
             Shutdown(SelfInstall.Perform(mode, false) is not null ? 1 : 0);
             return;
