@@ -84,10 +84,8 @@ public sealed class RateHistory
         for (int i = 0; i < down.Length; i++)
         {
             int age = down.Length - 1 - i;
-            bool have = age < _count;
-            int at = (_next - 1 - age + 2 * _down.Length) % _down.Length;
-            down[i] = have ? _down[at] : double.NaN;
-            up[i] = have ? _up[at] : double.NaN;
+            down[i] = age < _count ? _down[At(age)] : double.NaN;
+            up[i] = age < _count ? _up[At(age)] : double.NaN;
         }
         return (down, up);
     }
@@ -97,16 +95,20 @@ public sealed class RateHistory
     {
         double peakDown = 0, peakUp = 0, sumDown = 0, sumUp = 0;
         int n = 0;
-        var (down, up) = Newest(Math.Min(seconds, _count));
-        for (int i = 0; i < down.Length; i++)
+        // Straight over the ring, since the graph asks for up to a day of samples every second.
+        for (int age = 0; age < Math.Min(seconds, _count); age++)
         {
-            if (double.IsNaN(down[i])) continue;
-            peakDown = Math.Max(peakDown, down[i]);
-            peakUp = Math.Max(peakUp, up[i]);
-            sumDown += down[i];
-            sumUp += up[i];
+            double down = _down[At(age)], up = _up[At(age)];
+            if (double.IsNaN(down)) continue;
+            peakDown = Math.Max(peakDown, down);
+            peakUp = Math.Max(peakUp, up);
+            sumDown += down;
+            sumUp += up;
             n++;
         }
         return n == 0 ? (0, 0, 0, 0) : (peakDown, peakUp, sumDown / n, sumUp / n);
     }
+
+    /// <summary>Index of the sample <paramref name="age"/> seconds old (0 = newest).</summary>
+    private int At(int age) => (_next - 1 - age + _down.Length) % _down.Length;
 }
