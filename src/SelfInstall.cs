@@ -28,6 +28,9 @@ internal static class SelfInstall
     private static string ProgramFiles => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
     private static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
     private static string TargetDir(InstallMode mode) => InstallInfo.TargetDir(mode, ProgramFiles, LocalAppData);
+    /// <summary>Režim, jemuž odpovídá složka spuštěného .exe (None = jinde).</summary>
+    private static InstallMode RunningMode =>
+        InstallInfo.DetectMode(Path.GetDirectoryName(Autostart.ExePath)!, ProgramFiles, LocalAppData);
     private static RegistryKey Hive(InstallMode mode) => mode == InstallMode.AllUsers ? Registry.LocalMachine : Registry.CurrentUser;
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
@@ -57,8 +60,7 @@ internal static class SelfInstall
 
     /// <summary>Nabídka instalace: start bez argumentů, mimo balíček a z neznámé složky.</summary>
     public static bool ShouldOfferInstall(string[] args) =>
-        args.Length == 0 && !IsPackaged
-        && InstallInfo.DetectMode(Path.GetDirectoryName(Autostart.ExePath)!, ProgramFiles, LocalAppData) == InstallMode.None;
+        args.Length == 0 && !IsPackaged && RunningMode == InstallMode.None;
 
     /// <summary>
     /// Nainstaluje spuštěnou verzi. Vrací null při úspěchu, jinak text pro uživatele.
@@ -116,7 +118,7 @@ internal static class SelfInstall
         {
             StopRunning();
             Autostart.Set(false);
-            var mode = InstallInfo.DetectMode(Path.GetDirectoryName(Autostart.ExePath)!, ProgramFiles, LocalAppData);
+            var mode = RunningMode;
             if (mode == InstallMode.None) mode = Installed().Mode;
             if (mode == InstallMode.AllUsers) RunElevated("--uninstall-files");
             else if (mode == InstallMode.CurrentUser) RemoveFiles(mode);
