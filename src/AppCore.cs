@@ -352,14 +352,14 @@ internal sealed class AppCore
         var old = _settingsWindow;
         var left = old.Left;
         var top = old.Top;
-        // The new window opens where the old one was; it is assigned before the old one closes, so
-        // the old Closed handler clears the field.
-        _settingsWindow = new SettingsWindow(this) { WindowStartupLocation = WindowStartupLocation.Manual, Left = left, Top = top };
-        _settingsWindow.Closed += (_, _) => _settingsWindow = null;
-        // The old window's Closed handler sets the field to null, so it is assigned again before
-        // showing.
+        // The new window opens where the old one was.
+        var fresh = new SettingsWindow(this) { WindowStartupLocation = WindowStartupLocation.Manual, Left = left, Top = top };
+        fresh.Closed += (_, _) => _settingsWindow = null;
+        // The old window's Closed handler sets the field to null, so it is assigned only after the
+        // old one has closed.
         old.Close();
-        ShowWindow(_settingsWindow);
+        _settingsWindow = fresh;
+        ShowWindow(fresh);
     }
 
     private static void ShowWindow(System.Windows.Window window)

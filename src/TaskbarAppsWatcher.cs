@@ -18,6 +18,7 @@ internal sealed class TaskbarAppsWatcher : IDisposable
     private const string ButtonClass = "Taskbar.TaskListButtonAutomationPeer";
     private readonly Thread _thread;
     private readonly CancellationTokenSource _stop = new();
+    private readonly object _gate = new();
     private long _taskbar;
     /// <summary>
     /// -1 means "unknown": nothing measured yet, the taskbar changed, or the last measurement
@@ -42,8 +43,9 @@ internal sealed class TaskbarAppsWatcher : IDisposable
             // The handle is stored as a long so Interlocked can swap it atomically. The old value
             // is cleared only when the handle really changes, so readers never see the previous
             // taskbar's edge.
-            if (Interlocked.Exchange(ref _taskbar, ((IntPtr)value).ToInt64()) != ((IntPtr)value).ToInt64())
-                _appsRight = -1;
+            lock (_gate)
+                if (Interlocked.Exchange(ref _taskbar, ((IntPtr)value).ToInt64()) != ((IntPtr)value).ToInt64())
+                    _appsRight = -1;
         }
     }
 
@@ -54,7 +56,14 @@ internal sealed class TaskbarAppsWatcher : IDisposable
         while (!_stop.IsCancellationRequested)
         {
             var taskbar = Taskbar;
-            if (taskbar != IntPtr.Zero) _appsRight = Measure(taskbar);
+            if (taskbar != IntPtr.Zero)
+            {
+                var right = Measure(taskbar);
+                // The gate keeps a measurement of a handle that has since been replaced from
+                // overwriting the setter's reset to unknown.
+                lock (_gate)
+                    if (Taskbar == taskbar) _appsRight = right;
+            }
             // Waiting on the token's handle gives the one-second poll interval, yet Dispose wakes
             // the loop at once instead of after the full second.
             _stop.Token.WaitHandle.WaitOne(1000);
