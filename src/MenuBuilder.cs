@@ -10,8 +10,8 @@ namespace WelbeZo
     /// Kontextová nabídka aplikace.
     internal sealed class MenuBuilder
     {
-        private AppCore cr;
-        public MenuBuilder(AppCore core) { cr = core; }
+        private AppCore _core;
+        public MenuBuilder(AppCore core) { _core = core; }
 
         public void Show()
         {
@@ -52,36 +52,36 @@ namespace WelbeZo
         /// </summary>
         public ContextMenu Build()
         {
-            var s = cr.Settings;
+            var s = _core.Settings;
             var m = new ContextMenu();
 
-            var show = Item(Strings.T("ShowGraph"), cr.ShowGraph);
+            var show = Item(Strings.T("ShowGraph"), _core.ShowGraph);
             show.FontWeight = FontWeights.SemiBold;
             m.Items.Add(show);
-            m.Items.Add(Item(Strings.T("SpeedTest"), cr.ShowSpeedTest));
+            m.Items.Add(Item(Strings.T("SpeedTest"), _core.ShowSpeedTest));
 
-            var adapters = new MenuItem { Header = $"{Strings.T("Adapter")}: {cr.SelectionLabel()}" };
-            var auto = cr.Recommended != null ? $"{Strings.T("AdapterAuto")} – {cr.Recommended.Name}" : Strings.T("AdapterAuto");
-            adapters.Items.Add(Check(auto, s.AdapterMode == AdapterMode.Auto, () => cr.Change(x => x.AdapterMode = AdapterMode.Auto)));
+            var adapters = new MenuItem { Header = $"{Strings.T("Adapter")}: {_core.SelectionLabel()}" };
+            var auto = _core.Recommended != null ? $"{Strings.T("AdapterAuto")} – {_core.Recommended.Name}" : Strings.T("AdapterAuto");
+            adapters.Items.Add(Check(auto, s.AdapterMode == AdapterMode.Auto, () => _core.Change(x => x.AdapterMode = AdapterMode.Auto)));
             // Without a current selection the "all physical" entry shows a count of zero.
-            adapters.Items.Add(Check(Strings.F("AdapterAllCount", cr.Selection?.PhysicalCount ?? 0),
-                s.AdapterMode == AdapterMode.AllPhysical, () => cr.Change(x => x.AdapterMode = AdapterMode.AllPhysical)));
+            adapters.Items.Add(Check(Strings.F("AdapterAllCount", _core.Selection?.PhysicalCount ?? 0),
+                s.AdapterMode == AdapterMode.AllPhysical, () => _core.Change(x => x.AdapterMode = AdapterMode.AllPhysical)));
             adapters.Items.Add(new Separator());
-            foreach (var a in AdapterSelector.Listable(cr.Adapters))
+            foreach (var a in AdapterSelector.Listable(_core.Adapters))
             {
                 // Adapter ids are compared ignoring case; only the Specific mode marks an adapter
                 // as checked.
-                var item = Check(cr.AdapterLabel(a),
+                var item = Check(_core.AdapterLabel(a),
                     s.AdapterMode == AdapterMode.Specific && string.Equals(s.AdapterId, a.Id, StringComparison.OrdinalIgnoreCase),
-                    () => cr.Change(x => { x.AdapterMode = AdapterMode.Specific; x.AdapterId = a.Id; x.AdapterName = a.Name; }));
+                    () => _core.Change(x => { x.AdapterMode = AdapterMode.Specific; x.AdapterId = a.Id; x.AdapterName = a.Name; }));
                 item.ToolTip = a.Description;
                 adapters.Items.Add(item);
             }
             m.Items.Add(adapters);
 
             var units = new MenuItem { Header = Strings.T("Units") };
-            units.Items.Add(Check(Strings.T("UnitsBytes"), s.Units == UnitMode.Bytes, () => cr.Change(x => x.Units = UnitMode.Bytes)));
-            units.Items.Add(Check(Strings.T("UnitsBits"), s.Units == UnitMode.Bits, () => cr.Change(x => x.Units = UnitMode.Bits)));
+            units.Items.Add(Check(Strings.T("UnitsBytes"), s.Units == UnitMode.Bytes, () => _core.Change(x => x.Units = UnitMode.Bytes)));
+            units.Items.Add(Check(Strings.T("UnitsBits"), s.Units == UnitMode.Bits, () => _core.Change(x => x.Units = UnitMode.Bits)));
             m.Items.Add(units);
 
             var lang = new MenuItem { Header = "Jazyk / Language" };
@@ -92,14 +92,14 @@ namespace WelbeZo
 
             m.Items.Add(new Separator());
             // The handler flips the current value instead of taking the menu's check state.
-            m.Items.Add(Check(Strings.T("ShowStrip"), s.StripVisible, () => cr.Change(x => x.StripVisible = !x.StripVisible)));
+            m.Items.Add(Check(Strings.T("ShowStrip"), s.StripVisible, () => _core.Change(x => x.StripVisible = !x.StripVisible)));
             // The autostart entry is left out when SelfInstall reports a packaged install.
             if (!SelfInstall.IsPackaged)
                 m.Items.Add(Check(Strings.T("Autostart"), Autostart.IsEnabled(), () => Autostart.Set(!Autostart.IsEnabled())));
-            m.Items.Add(Item(Strings.T("Settings"), cr.ShowSettings));
+            m.Items.Add(Item(Strings.T("Settings"), _core.ShowSettings));
             m.Items.Add(new Separator());
 
-            var upd = cr.Update;
+            var upd = _core.Update;
             if (upd != null)
             {
                 // A negative Build number is shown as 0, so a version without a build part reads
@@ -109,8 +109,8 @@ namespace WelbeZo
                 updItem.FontWeight = FontWeights.SemiBold;
                 m.Items.Add(updItem);
             }
-            m.Items.Add(Item(Strings.T("About"), cr.ShowAbout));
-            m.Items.Add(Item(Strings.T("Exit"), cr.Exit));
+            m.Items.Add(Item(Strings.T("About"), _core.ShowAbout));
+            m.Items.Add(Item(Strings.T("Exit"), _core.Exit));
             return m;
         }
 
@@ -120,8 +120,8 @@ namespace WelbeZo
         /// </summary>
         private void SetLanguage(string lang)
         {
-            cr.Change(x => x.Language = lang);
-            cr.ReopenSettings();   // okno nastavení se otevře znovu v novém jazyce
+            _core.Change(x => x.Language = lang);
+            _core.ReopenSettings();   // okno nastavení se otevře znovu v novém jazyce
         }
 
         private static MenuItem Item(string header, Action click)
