@@ -30,15 +30,15 @@ internal static class LegacyMigration
         }
         catch (Exception ex) { Log.Error(ex); }
 
-        // Leaves just the uninstall key path, to which each entry name is appended.
-        string tiles = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TrafficBar".Replace("TrafficBar", "");
+        // The uninstall key path, to which each entry name is appended.
+        string uninstallRoot = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";
         foreach (string guid in new[] { "{8F3C2A51-6B0E-4C77-9E2D-4E5B1A9C0D11}_is1", "{968D0403-4C03-4D1A-B0E3-8994B1B15E0F}_is1" })
             foreach (var (hive, view) in new[] { (RegistryHive.LocalMachine, RegistryView.Registry64),
                 (RegistryHive.LocalMachine, RegistryView.Registry32), (RegistryHive.CurrentUser, RegistryView.Default) })
                 try
                 {
                     using RegistryKey b = RegistryKey.OpenBaseKey(hive, view);
-                    using RegistryKey? key = b.OpenSubKey(tiles + guid);
+                    using RegistryKey? key = b.OpenSubKey(uninstallRoot + guid);
                     // Entries that are absent or have no uninstall command are skipped.
                     if (key?.GetValue("UninstallString") is not string cmd || string.IsNullOrWhiteSpace(cmd)) continue;
 
