@@ -271,9 +271,8 @@ internal sealed class AppCore
     /// <summary>Vrátí nastavení do výchozího stavu, ale zachová zvolené místo.</summary>
     public void ResetSettings()
     {
-        var monitor = Settings.Monitor;
         // The chosen monitor is kept so the strip stays on the same screen after a reset.
-        Settings = new AppSettings { Monitor = monitor };
+        Settings = new AppSettings { Monitor = Settings.Monitor };
         Change(_ => { });
     }
 
@@ -350,10 +349,8 @@ internal sealed class AppCore
         if (_settingsWindow is null) return;
 
         var old = _settingsWindow;
-        var left = old.Left;
-        var top = old.Top;
         // The new window opens where the old one was.
-        var fresh = new SettingsWindow(this) { WindowStartupLocation = WindowStartupLocation.Manual, Left = left, Top = top };
+        var fresh = new SettingsWindow(this) { WindowStartupLocation = WindowStartupLocation.Manual, Left = old.Left, Top = old.Top };
         fresh.Closed += (_, _) => _settingsWindow = null;
         // The old window's Closed handler sets the field to null, so it is assigned only after the
         // old one has closed.
@@ -362,10 +359,10 @@ internal sealed class AppCore
         ShowWindow(fresh);
     }
 
-    private static void ShowWindow(System.Windows.Window window)
+    private static void ShowWindow(Window window)
     {
         if (!window.IsVisible) window.Show();
-        if (window.WindowState == System.Windows.WindowState.Minimized) window.WindowState = System.Windows.WindowState.Normal;
+        if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
         window.Activate();
     }
 
@@ -374,7 +371,7 @@ internal sealed class AppCore
         try
         {
             // Bez `UseShellExecute` selže URL stejně jako .txt.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (Exception e)
         {

@@ -37,13 +37,11 @@ public partial class GraphWindow : Window
                 MinWidth = 64,
                 Style = (Style)FindResource(typeof(ToggleButton)),
             };
-            // The loop variable is copied so each handler keeps the range of its own button.
-            int captured = seconds;
             button.Checked += (_, _) =>
             {
-                Graph.RangeSeconds = captured;
+                Graph.RangeSeconds = seconds;
                 // The chosen range is saved, so the next window opens with the same range.
-                core.Change(s => s.GraphRangeSeconds = captured);
+                core.Change(s => s.GraphRangeSeconds = seconds);
             };
             Ranges.Children.Add(button);
         }

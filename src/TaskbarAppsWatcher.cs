@@ -44,7 +44,7 @@ internal sealed class TaskbarAppsWatcher : IDisposable
             // is cleared only when the handle really changes, so readers never see the previous
             // taskbar's edge.
             lock (_gate)
-                if (Interlocked.Exchange(ref _taskbar, ((IntPtr)value).ToInt64()) != ((IntPtr)value).ToInt64())
+                if (Interlocked.Exchange(ref _taskbar, value) != value)
                     _appsRight = -1;
         }
     }
